@@ -20,7 +20,7 @@ using System.Windows.Forms;
 
 internal static class WHLauncher
 {
-    private const string BaseUrl = "https://wh-office-download.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("WHOFFICE_URL") ?? "https://wh-office-download.example";
     private const int Workers = 8;
     /// <summary>
     /// A single ranged request asks for at most 16 × 1024 × 1024 = 16,777,216 bytes, so a larger
@@ -179,7 +179,7 @@ internal static class WHLauncher
         {
             string rel = (string)f["path"];
             keep.Add(rel);
-            string p = Inside(AppDir, rel.Replace('/', '\\'));
+            string p = Inside(AppDir, rel.Replace('/', Path.DirectorySeparatorChar));
             long size = Convert.ToInt64(f["size"]);
             string have_sha;
             // A file is downloaded when its path is new, its hash changed, it is missing on disk,
@@ -231,7 +231,7 @@ internal static class WHLauncher
         foreach (Dictionary<string, object> f in needed)
         {
             string rel = (string)f["path"];
-            string p = Inside(AppDir, rel.Replace('/', '\\'));
+            string p = Inside(AppDir, rel.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             string tmp = p + ".new";
             using (SHA256 sha = SHA256.Create())
@@ -252,7 +252,7 @@ internal static class WHLauncher
         }
         // Files listed in the previous manifest but absent from the new one are deleted on a
         // best-effort basis.
-        foreach (string old in have.Keys) if (!keep.Contains(old)) { try { File.Delete(Inside(AppDir, old.Replace('/', '\\'))); } catch { } }
+        foreach (string old in have.Keys) if (!keep.Contains(old)) { try { File.Delete(Inside(AppDir, old.Replace('/', Path.DirectorySeparatorChar))); } catch { } }
         // Recording the manifest only now means a failure anywhere above leaves the old state, and
         // the next run retries.
         File.WriteAllText(Installed, text);
@@ -390,9 +390,9 @@ internal static class WHLauncher
 
     private static string Inside(string baseDir, string rel)
     {
-        // The trailing backslash stops a sibling such as App2 from passing the prefix test for
+        // The trailing separator stops a sibling such as App2 from passing the prefix test for
         // App. A rel of ..\x resolves outside the folder and throws.
-        string root = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string full = Path.GetFullPath(Path.Combine(root, rel));
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new Exception("invalid path: " + rel);
         return full;
