@@ -131,8 +131,11 @@ def escape(lab):
     lab.edit(lambda latest: latest['files'].append(dict(latest['files'][0], path='../x')))
 
 
-@pytest.mark.parametrize('fault', [Lab.stop, damage_blob, escape,
-                                   lambda lab: lab.edit(lambda latest: latest['files'][-1].update(sha256='0' * 64))])
+def wrong_file_hash(lab):
+    lab.edit(lambda latest: latest['files'][-1].update(sha256='0' * 64))
+
+
+@pytest.mark.parametrize('fault', [Lab.stop, damage_blob, escape, wrong_file_hash])
 def test_failed_update_starts_existing_install(lab, fault):
     lab.publish(V1)
     lab.run()
