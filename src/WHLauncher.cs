@@ -14,6 +14,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -114,8 +115,9 @@ internal static class WHLauncher
         {
             Say("Starting WH Office...", 100);
             // Each argument is wrapped in quotes so one containing spaces stays a single argument:
-            // a and b c become "a" "b c".
-            var p = new ProcessStartInfo(exe, string.Join(" ", Array.ConvertAll(args, delegate(string a) { return "\"" + a + "\""; })));
+            // a and b c become "a" "b c". Quotes inside are escaped and backslashes before a quote or
+            // the end are doubled, so C:\x\ and say "hi" become "C:\x\\" and "say \"hi\"".
+            var p = new ProcessStartInfo(exe, string.Join(" ", Array.ConvertAll(args, delegate(string a) { return "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""; })));
             p.WorkingDirectory = Path.GetDirectoryName(exe);
             p.UseShellExecute = false;
             Process.Start(p);
