@@ -85,8 +85,8 @@ internal static class WHLauncher
     }
 
     /// <summary>
-    /// A negative percent switches the bar to marquee. Any other value is clamped, so 130 shows as
-    /// 100 and -0 shows as 0.
+    /// A negative percent switches the bar to marquee. Any other value is capped, so 130 shows as
+    /// 100.
     /// </summary>
     private static void Say(string text, int percent)
     {
@@ -287,18 +287,16 @@ internal static class WHLauncher
             // MiB or less complete it.
             while (total < 0 || pos < total)
             {
-                long before = 0;
-                HttpWebRequest r = null;
+                long written = 0;
                 System.Threading.Timer watchdog = null;
                 try
                 {
-                    r = (HttpWebRequest)WebRequest.Create(BaseUrl + "/blobs/" + part);
+                    var r = (HttpWebRequest)WebRequest.Create(BaseUrl + "/blobs/" + part);
                     r.Timeout = 15000; r.ReadWriteTimeout = 15000; r.UserAgent = "WHOfficeLauncher/1";
                     r.AddRange(pos, pos + Piece - 1);
-                    var active = r;
                     // The timer aborts the whole request after 45 s whatever its progress. The
                     // bytes received so far are kept and the next attempt resumes from there.
-                    watchdog = new System.Threading.Timer(delegate(object _) { try { active.Abort(); } catch { } }, null, 45000, Timeout.Infinite);
+                    watchdog = new System.Threading.Timer(delegate(object _) { try { r.Abort(); } catch { } }, null, 45000, Timeout.Infinite);
                     using (var w = (HttpWebResponse)r.GetResponse())
                     using (Stream s = w.GetResponseStream())
                     {
@@ -307,12 +305,12 @@ internal static class WHLauncher
                         else { total = w.ContentLength; progress(-sessionBytes); sessionBytes = 0; pos = 0; o.SetLength(0); }
                         o.Position = pos;
                         var buf = new byte[1 << 20]; int n;
-                        while ((n = s.Read(buf, 0, buf.Length)) > 0) { o.Write(buf, 0, n); before += n; sessionBytes += n; progress(n); }
+                        while ((n = s.Read(buf, 0, buf.Length)) > 0) { o.Write(buf, 0, n); written += n; sessionBytes += n; progress(n); }
                     }
                     // pos advances by what this attempt wrote, so the next range starts right
                     // after it.
-                    pos += before;
-                    if (before == 0) throw new Exception("empty reply");
+                    pos += written;
+                    if (written == 0) throw new Exception("empty reply");
                     // Resetting after each success makes the limit eight consecutive failures, not
                     // eight in total.
                     tries = 0;
@@ -321,7 +319,7 @@ internal static class WHLauncher
                 {
                     // Bytes written before a failure still count, so a retry resumes instead of
                     // repeating them.
-                    pos += before;
+                    pos += written;
                     last = ex;
                     if (++tries > 8) break;
                     Log("part " + part.Substring(0, 12) + " at " + (pos >> 20) + " MB: " + ex.Message);
